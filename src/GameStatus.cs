@@ -1,0 +1,9 @@
+namespace MelvoVan.Scripts
+{
+    public enum GameStatus
+    {
+        LoadRequired,
+        Loading,
+        Ready,
+    }
+}
