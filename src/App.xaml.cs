@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace MelvoVan
+{
+    public partial class App : Application
+    {
+    }
+}
