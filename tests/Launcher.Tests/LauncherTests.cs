@@ -22,7 +22,7 @@ namespace MelvoVan.Tests
             using (TcpClient probe = new())
             {
                 try { probe.Connect("127.0.0.1", 8000); }
-                catch (SocketException) { probe.Close(); }
+                catch (SocketException) { }
                 if (probe.Connected) throw new InvalidOperationException("Port 8000 is taken.");
             }
 
@@ -31,7 +31,6 @@ namespace MelvoVan.Tests
             {
                 RedirectStandardError = true,
             })!;
-            _server.ErrorDataReceived += (_, _) => { };
             _server.BeginErrorReadLine();
 
             using HttpClient client = new();
