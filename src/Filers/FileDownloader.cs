@@ -31,6 +31,9 @@ namespace MelvoVan.Scripts.Filers
 
         public async Task StartDownloadAsync()
         {
+            if (_cancellationTokenSource.IsCancellationRequested)
+                _cancellationTokenSource = new CancellationTokenSource();
+
             try
             {
                 await PerformDownloadAsync();
@@ -55,6 +58,7 @@ namespace MelvoVan.Scripts.Filers
         private async Task PerformDownloadAsync()
         {
             Uri parentUri = new(LauncherConst.LOAD_REFERENCE);
+            _discoveredPath.Clear();
 
             await DiscoverAllPathsAsync(parentUri.ToString());
 
@@ -121,6 +125,7 @@ namespace MelvoVan.Scripts.Filers
             catch (HttpRequestException ex)
             {
                 Console.WriteLine($"Ошибка при получении содержимого {url}: {ex.Message}");
+                throw;
             }
             catch (OperationCanceledException)
             {

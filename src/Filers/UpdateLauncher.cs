@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.Net.Http;
 using System.Reflection;
@@ -12,8 +11,8 @@ namespace MelvoVan.Scripts.Filers
     class UpdateLauncher
     {
         private string curver = Assembly.GetExecutingAssembly().GetName().Version!.ToString(2);
-        private string exename = AppDomain.CurrentDomain.FriendlyName;
-        private string exepath = Assembly.GetExecutingAssembly().Location;
+        private string exename = Path.GetFileName(Environment.ProcessPath!);
+        private string exepath = Environment.ProcessPath!;
 
         public async void UpdateAsync()
         {
@@ -22,12 +21,12 @@ namespace MelvoVan.Scripts.Filers
             {
                 try
                 {
-                    string? content = await HttpResponseAsync(LauncherConst.LOAD_REFERENCE_VERSION);
-                    if (Convert.ToDouble(curver, CultureInfo.InvariantCulture) !=
-                        Convert.ToDouble(content, CultureInfo.InvariantCulture))
+                    string content = await HttpResponseAsync(LauncherConst.LOAD_REFERENCE_VERSION)
+                        ?? throw new HttpRequestException();
+                    if (Version.Parse(curver) != Version.Parse(content))
                     {
                         using (var stream = await client.GetStreamAsync(LauncherConst.LOAD_REFERENCE_LAUNCHER))
-                        using (var file = new FileStream("melvovan.exe", FileMode.CreateNew))
+                        using (var file = new FileStream("melvovan.exe", FileMode.Create))
                         {
                             await stream.CopyToAsync(file);
                         }

@@ -122,17 +122,24 @@ namespace MelvoVan.Tests
         }
 
         [Fact]
-        public async Task CancelledDownloadThrowsQuietly()
+        public async Task CancelledDownloadThrowsQuietlyAndStartsAgain()
         {
             Serve("release/game.cfg", "cfg");
+            Serve("release/data/level1.dat", "level one");
             FileDownloader downloader = NewDownloader();
-
-            downloader.CancelDownload();
+            Action<long> cancel = null!;
+            cancel = _ => { downloader.CancelDownload(); downloader.OnDownloadProgress -= cancel; };
+            downloader.OnDownloadProgress += cancel;
 
             await Assert.ThrowsAsync<OperationCanceledException>(downloader.StartDownloadAsync);
             Assert.Empty(MessageBox.Shown);
             Assert.False(_complete);
-            Assert.False(File.Exists("Game/game.cfg"));
+            Assert.False(File.Exists("Game/data/level1.dat"));
+
+            await downloader.StartDownloadAsync();
+            Assert.Equal("level one", File.ReadAllText("Game/data/level1.dat"));
+            Assert.Equal(9, _total);
+            Assert.True(_complete);
         }
 
         [Fact]
@@ -148,17 +155,46 @@ namespace MelvoVan.Tests
         }
 
         [Fact]
+        public async Task FailedListingShowsTheErrorAndRethrows()
+        {
+            Serve("release/index.html", "<a href=\"lost/\">lost/</a>");
+
+            await Assert.ThrowsAsync<HttpRequestException>(NewDownloader().StartDownloadAsync);
+
+            Assert.StartsWith("Ошибка загрузки: ", Assert.Single(MessageBox.Shown));
+            Assert.False(_complete);
+        }
+
+        // UpdateAsync is async void; here it ends with a message: the server fails, or cmd, absent on Linux, can't start.
+        private static async Task WaitForMessage()
+        {
+            for (int attempt = 0; attempt < 100 && MessageBox.Shown.IsEmpty; attempt++)
+                await Task.Delay(100);
+        }
+
+        [Fact]
         public async Task UpdateSavesANewerLauncher()
         {
             Serve("version.txt", "2.0");
             Serve("melvovan.exe", "new launcher");
+            File.WriteAllText("melvovan.exe", "left over");
 
             new UpdateLauncher().UpdateAsync();
 
-            // UpdateAsync is async void; on Linux it ends with a message once cmd can't be started.
-            for (int attempt = 0; attempt < 100 && MessageBox.Shown.IsEmpty; attempt++)
-                await Task.Delay(100);
+            await WaitForMessage();
             Assert.Equal("new launcher", File.ReadAllText("melvovan.exe"));
+        }
+
+        [Fact]
+        public async Task UpdateWithoutAVersionDownloadsNothing()
+        {
+            Serve("melvovan.exe", "new launcher");
+
+            new UpdateLauncher().UpdateAsync();
+
+            await WaitForMessage();
+            Assert.Equal("Сервер MelvoVan не отвечает :(", Assert.Single(MessageBox.Shown));
+            Assert.False(File.Exists("melvovan.exe"));
         }
     }
 }
