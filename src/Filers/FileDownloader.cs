@@ -11,7 +11,7 @@ namespace MelvoVan.Scripts.Filers
 {
     public class FileDownloader
     {
-        private const int URL_PREFIX_LINGTH = 30;
+        private const int URL_PREFIX_LENGTH = 30;
 
         public event Action? OnLoadComplete;
 
@@ -194,10 +194,10 @@ namespace MelvoVan.Scripts.Filers
 
         private string ExtractRelativePath(string fullPath)
         {
-            if (fullPath.Length <= URL_PREFIX_LINGTH)
+            if (fullPath.Length <= URL_PREFIX_LENGTH)
                 return string.Empty;
 
-            return fullPath.Substring(URL_PREFIX_LINGTH);
+            return fullPath.Substring(URL_PREFIX_LENGTH);
         }
 
         private async Task CreateDirectoryIfNotExistsAsync(string directoryPath)
