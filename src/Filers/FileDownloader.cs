@@ -70,7 +70,7 @@ namespace MelvoVan.Scripts.Filers
         }
 
 
-        private void DiscoverAllLocalPaths(string fullPath)
+        private void AddIfMissingLocally(string fullPath)
         {
             string relativePath = ExtractRelativePath(fullPath);
             var localPath = Path.Combine(LauncherConst.GAME_DIRECTORY, relativePath);
@@ -108,7 +108,7 @@ namespace MelvoVan.Scripts.Filers
 
                     string fullPath = new Uri(new Uri(url), href).ToString();
 
-                    DiscoverAllLocalPaths(fullPath);
+                    AddIfMissingLocally(fullPath);
 
                     if (href.EndsWith("/") && !href.EndsWith("../"))
                     {
