@@ -135,7 +135,7 @@ namespace MelvoVan.Scripts.Filers
 
         private async Task<long> CalculateTotalSizeAsync()
         {
-            var enumerablePath = _discoveredPath
+            var sizeTasks = _discoveredPath
                 .Where(path => !path.EndsWith("/"))
                 .Select(async path =>
                 {
@@ -151,14 +151,13 @@ namespace MelvoVan.Scripts.Filers
                     }
                 });
 
-            var sizes = await Task.WhenAll(enumerablePath);
+            var sizes = await Task.WhenAll(sizeTasks);
             return sizes.Sum();
         }
 
         private async Task DownloadAllFilesAsync()
         {
-            var filePaths = _discoveredPath;
-            foreach (string fullPath in filePaths)
+            foreach (string fullPath in _discoveredPath)
             {
                 _cancellationTokenSource.Token.ThrowIfCancellationRequested();
 
