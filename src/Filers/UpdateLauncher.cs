@@ -55,10 +55,10 @@ namespace MelvoVan.Scripts.Filers
             Process.Start(psi);
         }
 
-        async Task<string?> HttpResponseAsync(string line)
+        async Task<string?> HttpResponseAsync(string url)
         {
             using HttpClient net = new();
-            HttpResponseMessage response = await net.GetAsync(line);
+            HttpResponseMessage response = await net.GetAsync(url);
             return response.IsSuccessStatusCode ? await response.Content.ReadAsStringAsync() : null;
         }
     }
